@@ -303,7 +303,7 @@ namespace LoserCheats
             return sel;
         }
 
-        public static void BeginCard(string title)
+        public static void BeginCard(string title = null)
         {
             GUILayout.BeginVertical(Card);
             // A null title draws no header. Titles are always shown in upper case.
