@@ -75,10 +75,10 @@ namespace UnityEngine
             return buttons.Count == click && GUI.enabled;
         }
 
-        // The first field drawn takes what was typed.
+        // The first field drawn then holds what was typed.
         internal static string Field(string text)
         {
-            if (typed != null) { text += typed; typed = null; }
+            if (typed != null) { text = typed; typed = null; }
             Show("[field: " + text + "]");
             return text;
         }
