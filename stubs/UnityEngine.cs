@@ -221,19 +221,19 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp }
     public enum FilterMode { Point, Bilinear }
     public enum ScaleMode { StretchToFill }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerRight }
     public enum FontStyle { Normal, Bold }
     public enum TextClipping { Overflow, Clip }
-    public enum EventType { MouseDown, MouseUp, KeyDown = 4, Repaint = 7, Layout = 8 }
+    public enum EventType { MouseUp = 1, Repaint = 7 }
 
-    public class Texture : Object { public int width, height; }
+    public class Texture : Object { public int width; }
 
     public class Texture2D : Texture
     {
         public TextureWrapMode wrapMode;
         public FilterMode filterMode;
         Color[] pixels;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; pixels = new Color[width * height]; }
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
         public void SetPixels(Color[] px) => pixels = (Color[])px.Clone();
         public void Apply() { }
