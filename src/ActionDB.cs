@@ -43,13 +43,14 @@ namespace LoserCheats
             bool added = Locations.Add(scanned);
             foreach (var a in loc.actions)
             {
-                added |= !All.ContainsKey(scanned + "|" + a.Name);
-                All[scanned + "|" + a.Name] = new Action { Label = a.Name, Location = scanned, Xp = a.XP.ToDictionary(g => g.skill.Moniker, g => g.amount) };
+                var key = scanned + "|" + a.Name;
+                added |= !All.ContainsKey(key);
+                All[key] = new Action { Label = a.Name, Location = scanned, Xp = a.XP.ToDictionary(g => g.skill.Moniker, g => g.amount) };
             }
             if (added) Save();
         }
 
-        // One line a location, then one a action: location, label and Moniker=xp pairs, tab-separated.
+        // One line a location, then one an action: location, label and Moniker=xp pairs, tab-separated.
         static void Save()
         {
             try
