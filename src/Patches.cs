@@ -343,7 +343,8 @@ namespace LoserCheats
     internal static class QueueWatchdog
     {
         /// <summary>
-        /// Starting at -1 means the first reading is never treated as a shrink.
+        /// -1 means no reading yet, at the start or after the manager was absent: the next reading
+        /// starts the ten-second window.
         /// </summary>
         private static int lastCount = -1;
         private static float lastProgress, nextCheck;
@@ -356,16 +357,16 @@ namespace LoserCheats
             try
             {
                 var gm = gamemanager.ins;
-                if (gm == null || gm.queue == null) return;
+                if (gm == null || gm.queue == null) { lastCount = -1; return; }
                 // The field is looked up by reflection and kept once found. If it is missing, the
                 // check just returns.
                 if (actionsField == null) actionsField = AccessTools.Field(typeof(CoroutineQueue), "actions");
                 var actions = actionsField != null ? actionsField.GetValue(gm.queue) as System.Collections.ICollection : null;
                 if (actions == null) return;
                 int c = actions.Count;
-                // An empty queue or a count lower than last time counts as progress. An equal or
-                // growing count leaves the timer running.
-                if (c == 0 || c < lastCount) { lastProgress = now; lastCount = c; return; } // moving (or idle)
+                // An empty queue, a count lower than last time or a first reading counts as progress.
+                // An equal or growing count leaves the timer running.
+                if (c == 0 || c < lastCount || lastCount < 0) { lastProgress = now; lastCount = c; return; } // moving (or idle)
                 lastCount = c;
                 if (now - lastProgress > 10f)
                 {
