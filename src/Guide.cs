@@ -245,8 +245,8 @@ namespace LoserCheats
         /// </summary>
         static void GoPerk(perkList p) { selPerk = p; perkSearch = ""; jumpToPerk = true; tab = 3; scroll[3] = Vector2.zero; }
         // Topic lists only search, so coming from a skill puts the topic's name
-        // in the search box.
-        static void GoTopic(topics t) { selTopic = t.ID; topicSearch = t.Name; topicPage = 0; tab = 4; scroll[4] = Vector2.zero; }
+        // in the search box, and drops a tag filter that could hide it.
+        static void GoTopic(topics t) { selTopic = t.ID; topicSearch = t.Name; topicTagFilter = null; topicPage = 0; tab = 4; scroll[4] = Vector2.zero; }
 
         static void Rewards(xpSO x, int r)
         {
@@ -419,10 +419,11 @@ namespace LoserCheats
 
         static void DrawSkills()
         {
-            var visible = skills.Where(sk => Discovered(sk) || Plugin.ShowSpoilers.Value).ToList();
+            // A skill opened by a link stays visible, its rewards behind Reveal while undiscovered.
+            var visible = skills.Where(sk => Discovered(sk) || Plugin.ShowSpoilers.Value || sk == selSkill).ToList();
             int hidden = skills.Count - visible.Count;
-            // If the selection became hidden, for example after spoilers were turned off, it falls
-            // back to the first visible skill. If no skill is visible it becomes null.
+            // With no selection it falls back to the first visible skill. If no skill is visible
+            // it becomes null.
             if (selSkill == null || !visible.Contains(selSkill))
                 selSkill = visible.FirstOrDefault();
 
@@ -654,6 +655,7 @@ namespace LoserCheats
                 allTopics.Where(t => topicSearch.Length == 0 || (t.Name ?? "").IndexOf(topicSearch, StringComparison.OrdinalIgnoreCase) >= 0)
                     .Where(t => topicTagFilter == null || (t.associatedTags != null && t.associatedTags.Any(topicTagFilter.Contains)))
                     .ToList());
+            var found = list;
             int hidden = 0;
             if (!Plugin.ShowSpoilers.Value)
             {
@@ -665,6 +667,8 @@ namespace LoserCheats
             Theme.BeginCard();
             PagerG(ref topicPage, list.Count);
             if (hidden > 0) GUILayout.Label(hidden + " topics for undiscovered skills hidden.", Theme.Small);
+            // Each hidden topic gets a Reveal of its own, its name kept back until it is clicked.
+            foreach (var t in found.Except(list)) RevealBox("topic:" + t.ID, "a topic for an undiscovered skill");
             bool first = true;
             foreach (var t in list.Skip(topicPage * PageSize).Take(PageSize))
             {
@@ -937,11 +941,13 @@ namespace LoserCheats
             }
         }
 
-        // The game's own stat key, falling back to the raw stat name.
+        // The game's own stat key, falling back to the raw stat name of the requirement's stat type.
         static string StatKey(Reqs.characterReq c)
         {
-            try { return extensions1.getCharacter(c._Person).getStatKey(c.statType_, c._ManualStats.ToString()); }
-            catch { return c._ManualStats.ToString(); }
+            var stat = c.statType_ == StatType_.Hourly ? c._HourlyStats.ToString() : c.statType_ == StatType_.Daily ? c._DailyStats.ToString()
+                : c.statType_ == StatType_.Weekly ? c._WeeklyStats.ToString() : c._ManualStats.ToString();
+            try { return extensions1.getCharacter(c._Person).getStatKey(c.statType_, stat); }
+            catch { return stat; }
         }
 
         static void DrawCharacters()

@@ -264,6 +264,10 @@ namespace Tests
             Assert.Contains("Hidden: comes from an undiscovered skill", o);
             Assert.DoesNotContain("draw more viewers", o);
             Assert.Contains("Streams after midnight draw more viewers.", Do("click Reveal"));
+            o = Do("click Streaming rank 2");
+            Assert.Contains("Streaming\nhard skill", o);
+            Assert.Contains("Hidden: rewards for an undiscovered skill", o);
+            Assert.Contains("Your first followers", Do("click Reveal"));
         }
     }
 }
