@@ -533,8 +533,8 @@ namespace LoserCheats
             }
 
             Theme.BeginCard();
-            // PagerG also clamps the page when the list has shrunk.
-            PagerG(ref perkPage, list.Count);
+            // Pager also clamps the page when the list has shrunk.
+            Pager(ref perkPage, list.Count);
             bool first = true;
             foreach (var p in list.Skip(perkPage * PageSize).Take(PageSize))
             {
@@ -600,7 +600,7 @@ namespace LoserCheats
             return "through story events (" + type + ").";
         }
 
-        static void PagerG(ref int page, int count)
+        static void Pager(ref int page, int count)
         {
             // There is always at least one page, so the clamp range is valid even for an empty
             // list. For example, 41 results make 3 pages, and 0 results make page 0 of 1.
@@ -651,7 +651,7 @@ namespace LoserCheats
 
             // Cached for one second per search text and tag filter. The spoiler filter runs after
             // the cache, so turning spoilers on, or revealing, shows up at once.
-            var list = Cache.Get("gtopics|" + topicSearch + "|" + (topicTagFilter == null ? "" : string.Join(",", topicTagFilter.Select(t => t.name).ToArray())), 1f, () =>
+            var list = Cache.Get("topics|" + topicSearch + "|" + (topicTagFilter == null ? "" : string.Join(",", topicTagFilter.Select(t => t.name).ToArray())), 1f, () =>
                 allTopics.Where(t => topicSearch.Length == 0 || (t.Name ?? "").IndexOf(topicSearch, StringComparison.OrdinalIgnoreCase) >= 0)
                     .Where(t => topicTagFilter == null || (t.associatedTags != null && t.associatedTags.Any(topicTagFilter.Contains)))
                     .ToList());
@@ -665,7 +665,7 @@ namespace LoserCheats
             }
 
             Theme.BeginCard();
-            PagerG(ref topicPage, list.Count);
+            Pager(ref topicPage, list.Count);
             if (hidden > 0) GUILayout.Label(hidden + " topics for undiscovered skills hidden.", Theme.Small);
             // Each hidden topic gets a Reveal of its own, its name kept back until it is clicked.
             foreach (var t in found.Except(list)) RevealBox("topic:" + t.ID, "a topic for an undiscovered skill");
