@@ -322,7 +322,7 @@ namespace LoserCheats
             int shown = 0;
             // Characters that are not loaded or have no archetype are skipped. This is the same
             // filter CharList uses.
-            foreach (var cl in Plugin.AdultOnlyFeaturesAllowed)
+            foreach (var cl in Plugin.Roster)
             {
                 var ch = characters.ins != null ? characters.ins.GetCharacter(cl) : null;
                 if (ch == null || ch.Archtype == null) continue;
@@ -747,7 +747,7 @@ namespace LoserCheats
         static CharacterList[] CharList()
         {
             // Sorted by name, so indexes stay stable from frame to frame.
-            return Plugin.AdultOnlyFeaturesAllowed
+            return Plugin.Roster
                 .Where(c => characters.ins != null && characters.ins.GetCharacter(c) != null && characters.ins.GetCharacter(c).Archtype != null)
                 .OrderBy(c => c.ToString()).ToArray();
         }

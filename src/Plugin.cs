@@ -20,8 +20,8 @@ namespace LoserCheats
         /// One of FpsCap.Options.
         /// </summary>
         public static ConfigEntry<int> FrameCap;
-        // No roster is known, so the guide walks every character.
-        public static CharacterList[] AdultOnlyFeaturesAllowed => (CharacterList[])Enum.GetValues(typeof(CharacterList));
+        // The characters the guide walks: every one the game names.
+        public static CharacterList[] Roster => Enum.GetValues<CharacterList>();
 
         static ManualLogSource log;
         static Rect menuWin;
