@@ -43,12 +43,12 @@ namespace LoserCheats
             try
             {
                 string text = File.ReadAllText(path);
-                int hero = text.IndexOf("\"buttonData\"", StringComparison.Ordinal);
-                if (hero < 0) return "Saved game";
+                int start = text.IndexOf("\"buttonData\"", StringComparison.Ordinal);
+                if (start < 0) return "Saved game";
                 // Reads at most 2000 characters from "buttonData" onward, so fields written after
                 // that window never show. Example: with "buttonData" at 1000 in a 1500-character
                 // file, only 500 characters are searched.
-                string kept = text.Substring(hero, Math.Min(2000, text.Length - hero));
+                string kept = text.Substring(start, Math.Min(2000, text.Length - start));
                 var kv = new Dictionary<string, string>();
                 foreach (Match m in Field.Matches(kept))
                 {
@@ -61,10 +61,10 @@ namespace LoserCheats
                 // Example: weekday "Monday", time 14 and place "Dock" give "Monday  14:00  ·
                 // Dock". saveTime goes on its own line, because Draw splits on '\n' and shows the
                 // second line smaller.
-                string day = Pick("weekday") + (Pick("time") != "" ? "  " + Pick("time") + ":00" : "")
+                string info = Pick("weekday") + (Pick("time") != "" ? "  " + Pick("time") + ":00" : "")
                              + (Pick("currentLocation") != "" ? "  ·  " + Pick("currentLocation") : "");
-                if (Pick("saveTime") != "") day += "\nsaved " + Pick("saveTime");
-                return day.Trim().Length > 0 ? day : "Saved game";
+                if (Pick("saveTime") != "") info += "\nsaved " + Pick("saveTime");
+                return info.Trim().Length > 0 ? info : "Saved game";
             }
             catch { return "Saved game (couldn't read details)"; }
         }
