@@ -5,13 +5,13 @@ namespace LoserCheats
     /// <summary>Bottom-right notifications for things that happen off the menu (e.g. a save deleted).</summary>
     internal static class Toasts
     {
-        class T { public string Text; public float Born; }
-        static readonly System.Collections.Generic.List<T> items = new System.Collections.Generic.List<T>();
+        class Toast { public string Text; public float Born; }
+        static readonly System.Collections.Generic.List<Toast> items = new System.Collections.Generic.List<Toast>();
         const float Life = 3.2f, Fade = 0.4f;
 
         public static void Add(string s)
         {
-            items.Add(new T { Text = s, Born = Time.realtimeSinceStartup });
+            items.Add(new Toast { Text = s, Born = Time.realtimeSinceStartup });
             // At most four notices; the oldest is dropped first.
             if (items.Count > 4) items.RemoveAt(0);
         }
