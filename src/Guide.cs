@@ -406,7 +406,7 @@ namespace LoserCheats
                 .Select(l => l.ToString().Replace('_', ' ')).Where(l => l != "Beckys Bedroom").ToList();
             var missing = all.Where(l => !ActionDB.Locations.Contains(l)).ToList();
             Theme.BeginCard("Recorded locations");
-            GUILayout.Label((all.Count(l => ActionDB.Locations.Contains(l))) + " of " + all.Count + " locations recorded  ·  " + ActionDB.All.Count + " XP actions known", Theme.Label);
+            GUILayout.Label(all.Count(l => ActionDB.Locations.Contains(l)) + " of " + all.Count + " locations recorded  ·  " + ActionDB.All.Count + " XP actions known", Theme.Label);
             if (missing.Count > 0)
                 GUILayout.Label("Not visited yet: " + string.Join(", ", missing.ToArray()), Theme.Muted);
             GUILayout.Label("Some places only show certain actions at certain times or once unlocked, so revisiting can add more.", Theme.Small);
@@ -817,9 +817,9 @@ namespace LoserCheats
             if (i.limited && i.limitedTo != null && !i.limitedTo.Contains(ch.Assigned))
                 return "can't be encouraged for " + ch.Assigned;
             // The shown value is capped at 100, the level Encourage needs.
-            var skills = InterestSkills(i).Select(x => x.DisplayName + " " + Math.Min(Pref(ch, x), 100) + "/100").ToArray();
+            var prefs = InterestSkills(i).Select(x => x.DisplayName + " " + Math.Min(Pref(ch, x), 100) + "/100").ToArray();
             if (CanEncourage(ch, i)) return "ready: choose Encourage in a conversation with " + ch.Assigned;
-            return "raise " + ch.Assigned + "'s preference: " + string.Join(", ", skills) + ", then Encourage in a conversation";
+            return "raise " + ch.Assigned + "'s preference: " + string.Join(", ", prefs) + ", then Encourage in a conversation";
         }
 
         // Every requirement for reaching an archetype, checked against the
@@ -843,7 +843,7 @@ namespace LoserCheats
             foreach (var i in at.interests ?? new List<interestSO>())
             {
                 if (i == null) continue;
-                var nm = string.IsNullOrEmpty(i.DisplayName) ? ((UnityEngine.Object)i).name : i.DisplayName;
+                var nm = string.IsNullOrEmpty(i.DisplayName) ? i.name : i.DisplayName;
                 if (had.Contains(i)) row.Add(new KeyValuePair<bool, string>(true, "Interest: " + nm));
                 else row.Add(new KeyValuePair<bool, string>(false, "Interest: " + nm + "  -  " + EncourageHint(ch, i)));
             }

@@ -255,7 +255,7 @@ namespace LoserCheats
                 if (ch.interest1 != null || ch.interest2 != null)
                 {
                     GUILayout.Space(4f);
-                    var warn = new GUIStyle(Theme.Muted) { };
+                    var warn = new GUIStyle(Theme.Muted);
                     warn.normal.textColor = C.Warn;
                     GUILayout.Label("Changing archetype clears " + ch.Assigned + "'s encouraged interests (" + string.Join(", ", new[] { ch.interest1, ch.interest2 }.Where(i => i != null).Select(i => i.DisplayName).ToArray()) + ").", warn);
                 }
