@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    // One test a job of JOBS.md, driven as the example host drives the plug-in.
+    // One test a job the plug-in does, driven as the example host drives the plug-in.
     public class JobTests : Play
     {
         [Fact]
